@@ -84,12 +84,19 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Tests
         }
 
         [Fact]
-        public void Start_WithAWrongKey_IsRefused()
+        public async Task Start_WithAWrongKey_IsRefused()
         {
             Assert.Throws<WebSocketException>(() => Start("wrong", "T1=approved"));
 
             WaitForServer("Refused a connection: 401");
             Assert.Empty(PluginContext.PaymentSystems);
+
+            // A refused client starts again on a new socket, and disposes without throwing.
+            using var client = new ApiClient("account", "wrong");
+            await Assert.ThrowsAsync<WebSocketException>(() => client.StartAsync(default));
+            await Assert.ThrowsAsync<WebSocketException>(() => client.StartAsync(default));
+            WaitForServer("Refused a connection: 401");
+            WaitForServer("Refused a connection: 401");
         }
 
         [Fact]
@@ -160,6 +167,20 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Tests
 
             Assert.Equal("DojoPayAtCounter: Terminal is unknown or not available, -32602", unknownTerminal.Message);
             Assert.Equal("DojoPayAtCounter: paymentId was used before, -32602", usedTwice.Message);
+        }
+
+        [Fact]
+        public async Task Pay_WhenTheServerDoesNotAnswer_TimesOut()
+        {
+            var paymentSystem = Start("key", "T1=approved");
+            // The stopped server keeps the connection open but answers nothing.
+            Process.Start("kill", "-STOP " + server.Id).WaitForExit();
+
+            var pay = Task.Run(() => paymentSystem.Pay(1m, Guid.NewGuid()));
+
+            Assert.Same(pay, await Task.WhenAny(pay, Task.Delay(20000)));
+            var ex = await Assert.ThrowsAsync<PaymentActionFailedException>(() => pay);
+            Assert.Equal("DojoPayAtCounter payment action timeout", ex.Message);
         }
 
         [Theory]

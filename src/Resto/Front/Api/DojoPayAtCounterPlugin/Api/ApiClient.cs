@@ -96,8 +96,9 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         public async Task StartAsync(CancellationToken cancellationToken)
         {
             // Headers are set only when the socket is created, because ClientWebSocket accepts
-            // header changes only before it connects.
-            if (Client is null)
+            // header changes only before it connects. A socket that was closed, aborted or failed to
+            // connect cannot connect again, so a new one is created.
+            if (Client is null || Client.State is not (WebSocketState.None or WebSocketState.Open))
             {
                 Client = new ClientWebSocket();
                 Client.Options.SetRequestHeader("Authorization", "Basic " + Token);
@@ -230,7 +231,8 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         }
 
         /// <summary>
-        /// Busy-waits with no delay and no timeout until a response with a matching "id" arrives.
+        /// Busy-waits with no delay until a response with a matching "id" arrives, the socket leaves
+        /// the Open state, or ApiNotificationsTimeout seconds pass.
         /// The response is removed once consumed, so it is not matched twice.
         /// </summary>
         [SuppressMessage("Quality", "WL_CO014:Provide generic parameter with interface constraints", Justification = "<Pending>")]
@@ -238,6 +240,7 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         private T GetApiResponse<T>(int mId) where T : class
         {
             T responseModel = null;
+            var dateTimeStart = DateTime.Now;
             do
             {
                 lock (locker)
@@ -248,6 +251,16 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
                         responseModel = r.ToObject<T>();
                         Responses.Remove(r);
                     }
+                }
+
+                if (responseModel is null && Client.State != WebSocketState.Open)
+                {
+                    throw new PaymentActionFailedException("DojoPayAtCounter websocket connection closed", false);
+                }
+
+                if (responseModel is null && DateTime.Now.Subtract(dateTimeStart).TotalSeconds >= DojoSettings.Default.ApiNotificationsTimeout)
+                {
+                    throw new PaymentActionFailedException("DojoPayAtCounter payment action timeout", false);
                 }
             }
             while (responseModel is null);
@@ -284,9 +297,9 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
 
                 lock (locker)
                 {
-                    // Only the latest notification is looked at on each pass. Earlier ones that
-                    // arrive in the same second are never inspected.
-                    r = Notifications.LastOrDefault();
+                    // Notifications are taken in the order they arrived, so none is skipped.
+                    r = Notifications.FirstOrDefault();
+                    Notifications.Remove(r);
                 }
 
                 if (r is not null)
@@ -336,9 +349,13 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
                                 return r.ToObject<T>();
                             }
                     }
+
+                    // The next notification is looked at without waiting.
+                    continue;
                 }
 
-                // Polls once per second, so a result is noticed up to about a second late.
+                // Polls once per second when no notification is left, so a result is noticed up
+                // to about a second late.
                 Thread.Sleep(1000);
             }
 
@@ -432,9 +449,13 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             {
                 if (Client is not null)
                 {
-                    // Sends a close frame and blocks until it is done. This throws if the socket
-                    // is not in a state that can close.
-                    Client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None).Wait();
+                    // Sends a close frame and blocks until it is done, when the socket is in a state
+                    // that can close. A socket that failed to connect or was aborted is only disposed.
+                    if (Client.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                    {
+                        Client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None).Wait();
+                    }
+
                     Client.Dispose();
                 }
 

@@ -45,7 +45,7 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Properties
         public bool CardHolderNotPresent => (bool)this["CardHolderNotPresent"];
 
         /// <summary>
-        /// Seconds to wait for the outcome of a payment or refund.
+        /// Seconds to wait for a reply, and for the outcome of a payment or refund.
         /// </summary>
         [ApplicationScopedSetting]
         [DefaultSettingValue("120")]
