@@ -26,8 +26,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
     /// </summary>
     internal class ApiClient : IDisposable
     {
-        [SuppressMessage("Codebase", "PH_S011:Member must be marked as static", Justification = "<Pending>")]
-        [SuppressMessage("Naming", "CA1707", Justification = "<Pending>")]
         [SuppressMessage("Wholeness_issues", "WR_CO003:Incomplete or unsupported synchronisation", Justification = "<Pending>")]
         private static int messageId;
         private bool disposedValue;
@@ -43,7 +41,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         /// Each read returns the current value and then increments it, so each request gets its own
         /// id to match its response. The increment is not atomic.
         /// </summary>
-        [SuppressMessage("Naming", "CA1707", Justification = "<Pending>")]
         [SuppressMessage("Wholeness_issues", "WR_CO003:Incomplete or unsupported synchronisation", Justification = "<Pending>")]
         private static int MessageId
         {
@@ -54,7 +51,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         /// Notification values that end the wait. Only entries mapped to false abort the payment
         /// action. A value mapped to true, or one not listed, lets the wait go on.
         /// </summary>
-        [SuppressMessage("Minor Code Smell", "S4487:Unread \"private\" fields should be removed", Justification = "<Pending>")]
         private readonly Dictionary<string, bool> BreakingNotificationsValues = new()
         {
             { "SIGNATURE_VERIFICATION_PROCESS_COMPLETED", true },
@@ -236,7 +232,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
         /// The response is removed once consumed, so it is not matched twice.
         /// </summary>
         [SuppressMessage("Quality", "WL_CO014:Provide generic parameter with interface constraints", Justification = "<Pending>")]
-        [SuppressMessage("Design", "CA1043:Use Integral Or String Argument For Indexers", Justification = "<Pending>")]
         private T GetApiResponse<T>(int mId) where T : class
         {
             T responseModel = null;
@@ -268,12 +263,8 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             return responseModel;
         }
 
-        [SuppressMessage("Quality", "WL_CO006:Collection-typed members should never be null", Justification = "<Pending>")]
-        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "<Pending>")]
         [SuppressMessage("Quality", "WL_CO014:Provide generic parameter with interface constraints", Justification = "<Pending>")]
         [SuppressMessage("Reliability", "WR_CO002:'ArgumentNull' unexpected or null from a method call.", Justification = "<Pending>")]
-        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "<Pending>")]
-        [SuppressMessage("Design", "CA1031:Do not catch general exception types", Justification = "<Pending>")]
         private T GetApiNotifications<T>() where T : class
         {
             // Old notifications are discarded before waiting, so a result left over from an
@@ -362,7 +353,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             throw new PaymentActionFailedException("DojoPayAtCounter payment action timeout", false);
         }
 
-        [SuppressMessage("Design", "CA1043:Use Integral Or String Argument For Indexers", Justification = "<Pending>")]
         public async Task<ConnectedTerminalsResponse> GetTerminals()
         {
             var mId = MessageId;
@@ -380,8 +370,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             return GetApiResponse<ConnectedTerminalsResponse>(mId);
         }
 
-        [SuppressMessage("Quality", "WL_CO006:Collection-typed members should never be null", Justification = "<Pending>")]
-        [SuppressMessage("Quality", "WL_CO014:Provide generic parameter with interface constraints", Justification = "<Pending>")]
         public async Task<RequestModel<Payment>> CreatePayment(string terminalId, string paymentId, int amount)
         {
             var mId = MessageId;
@@ -416,8 +404,6 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             return GetApiNotifications<RequestModel<Payment>>();
         }
 
-        [SuppressMessage("Quality", "WL_CO006:Collection-typed members should never be null", Justification = "<Pending>")]
-        [SuppressMessage("Quality", "WL_CO014:Provide generic parameter with interface constraints", Justification = "<Pending>")]
         public async Task<RequestModel<Refund>> Refund(string terminalId, string paymentId, int amount)
         {
             var mId = MessageId;
