@@ -240,11 +240,11 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             {
                 lock (locker)
                 {
-                    var r = Responses.FirstOrDefault(r => r is not null && (int)r["id"] == mId);
-                    if (r is not null)
+                    var response = Responses.FirstOrDefault(r => r is not null && (int)r["id"] == mId);
+                    if (response is not null)
                     {
-                        responseModel = r.ToObject<T>();
-                        Responses.Remove(r);
+                        responseModel = response.ToObject<T>();
+                        Responses.Remove(response);
                     }
                 }
 
@@ -275,7 +275,7 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
             }
 
             var dateTimeStart = DateTime.Now;
-            JObject r = null;
+            JObject notification = null;
 
             // The wait is bounded by ApiNotificationsTimeout in seconds, checked about once a
             // second. A closed socket aborts at once.
@@ -289,25 +289,25 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
                 lock (locker)
                 {
                     // Notifications are taken in the order they arrived, so none is skipped.
-                    r = Notifications.FirstOrDefault();
-                    Notifications.Remove(r);
+                    notification = Notifications.FirstOrDefault();
+                    Notifications.Remove(notification);
                 }
 
-                if (r is not null)
+                if (notification is not null)
                 {
                     // An error object is returned to the caller as is, not thrown. The caller has
                     // to check it.
-                    if (r["error"] is not null)
+                    if (notification["error"] is not null)
                     {
-                        return r.ToObject<T>();
+                        return notification.ToObject<T>();
                     }
 
-                    var method = r["method"].ToString();
+                    var method = notification["method"].ToString();
 
                     switch (method)
                     {
                         case "terminalNotification":
-                            var notificationValue = r["params"]["notificationValue"].ToString();
+                            var notificationValue = notification["params"]["notificationValue"].ToString();
                             // Only listed values marked false end in failure. Progress
                             // notifications fall through and the wait continues.
                             if (BreakingNotificationsValues.TryGetValue(notificationValue, out var isCompleted) && !isCompleted)
@@ -319,25 +319,25 @@ namespace Resto.Front.Api.DojoPayAtCounterPlugin.Api
                         // Any "RecordPayment" or "RecordRefund" ends the wait. Success is
                         // returned, and an unsuccessful result throws.
                         case "RecordPayment":
-                            var responseModel = r.ToObject<RequestModel<Payment>>();
-                            if (!responseModel.Params.PaymentSuccessful)
+                            var payment = notification.ToObject<RequestModel<Payment>>();
+                            if (!payment.Params.PaymentSuccessful)
                             {
                                 throw new PaymentActionFailedException("DojoPayAtCounter failed. PaymentSuccessful: false", false);
                             }
                             else
                             {
-                                return r.ToObject<T>();
+                                return notification.ToObject<T>();
                             }
 
                         case "RecordRefund":
-                            var response = r.ToObject<RequestModel<Refund>>();
-                            if (!response.Params.RefundSuccessful)
+                            var refund = notification.ToObject<RequestModel<Refund>>();
+                            if (!refund.Params.RefundSuccessful)
                             {
-                                throw new PaymentActionFailedException("DojoPayAtCounter failed. RefundSuccessful: false, CardPresentPaymentStatus: " + response.Params.CardPresentPaymentStatus, false);
+                                throw new PaymentActionFailedException("DojoPayAtCounter failed. RefundSuccessful: false, CardPresentPaymentStatus: " + refund.Params.CardPresentPaymentStatus, false);
                             }
                             else
                             {
-                                return r.ToObject<T>();
+                                return notification.ToObject<T>();
                             }
                     }
 
